@@ -1,0 +1,1 @@
+SappersSquad = { version = "1.0" }
