@@ -2,11 +2,14 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Threading;
 using Xunit;
 
 namespace TalveNex.Tests
 {
-    public class EngineTests : IDisposable
+    public class LocalTests : IDisposable
     {
         readonly string root = Feeds.Temp();
 
@@ -92,6 +95,62 @@ namespace TalveNex.Tests
                 try { Assert.Throws<IOException>(() => Engine.EnsureStopped()); }
                 finally { game.Kill(); game.WaitForExit(); }
             }
+        }
+            [Fact]
+        public void SwitchKeepsEachProfilesFolderAndUrl()
+        {
+            var standard = new Settings { ClientPath = "/games/Client", BaseUrl = "http://127.0.0.1:1/standard/" };
+            var hd = ClientProfiles.Switch(standard, "HD");
+            Assert.Equal("/games/Client-HD", hd.ClientPath);
+            Assert.Equal(ClientProfiles.HdUrl, hd.BaseUrl);
+            Assert.Equal("/games/Client", standard.ClientPath);
+            var back = ClientProfiles.Switch(hd, "Standard");
+            Assert.Equal("/games/Client", back.ClientPath);
+            Assert.Equal("http://127.0.0.1:1/standard/", back.BaseUrl);
+            Assert.Equal("/games/Client-HD", back.HdClientPath);
+            standard.HdClientPath = "/games/Client/";
+            Assert.Throws<IOException>(() => ClientProfiles.Switch(standard, "HD"));
+        }
+
+        /// <summary>
+        /// Saves a d3d9.dll into the client whose version info names the given product.
+        /// </summary>
+        void D3d9(string product)
+        {
+            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("d3d9"), AssemblyBuilderAccess.Save, root);
+            assembly.DefineDynamicModule("d3d9", "d3d9.dll");
+            assembly.DefineVersionInfoResource(product, "5.9.2", "", "", "");
+            File.Delete(Path.Combine(root, "d3d9.dll"));
+            assembly.Save("d3d9.dll");
+        }
+
+        [Fact]
+        public void AnApprovedReShadePassesTheGraphicsCheckUntilItIsReplaced()
+        {
+            D3d9("Some other wrapper");
+            Assert.Throws<IOException>(() => Paths.ApproveReShade(root));
+            Assert.Throws<IOException>(() => Paths.CheckGraphics(root));
+            D3d9("ReShade");
+            Paths.ApproveReShade(root);
+            Paths.CheckGraphics(root);
+            D3d9("ReShade");
+            Assert.Throws<IOException>(() => Paths.CheckGraphics(root));
+        }
+
+        [Fact]
+        public void LaunchWritesTheRealmlistAndStartsTheClient()
+        {
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Wow.exe"), Path.Combine(root, "Wow.exe"));
+            using (var engine = new Engine(root)) engine.Launch(new Settings { RealmHost = "127.0.0.1" });
+            string record = Path.Combine(root, "Logs/WowStandIn.txt"), text = "";
+            for (int i = 0; i < 300 && !text.Contains("Realmlist"); i++)
+            {
+                Thread.Sleep(100);
+                try { text = File.ReadAllText(record); } catch (IOException) { }
+            }
+            Assert.Contains("in " + root, text);
+            Assert.Contains("Realmlist Data/enUS/realmlist.wtf: set realmlist 127.0.0.1:3725", text);
+            Assert.Contains("SET gxWindow \"1\"", File.ReadAllText(Path.Combine(root, "WTF/Config.wtf")));
         }
     }
 }
