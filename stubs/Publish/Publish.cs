@@ -50,9 +50,9 @@ namespace TalveNex.Stubs
                 manifest.Launcher = new LauncherRelease { Version = launcherVersion, Sha256 = Store(launcher, feed), Size = new FileInfo(launcher).Length };
             Engine.ValidateManifest(manifest);
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(Disk.Json.Serialize(manifest));
+            PublicKeyXml(keyFolder);
             using (var rsa = new RSACryptoServiceProvider())
             {
-                PublicKeyXml(keyFolder);
                 rsa.PersistKeyInCsp = false;
                 rsa.FromXmlString(File.ReadAllText(Path.Combine(keyFolder, "private.xml")));
                 Disk.Atomic(Path.Combine(feed, "manifest.sig"), System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(rsa.SignData(bytes, CryptoConfig.MapNameToOID("SHA256")))));
