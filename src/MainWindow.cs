@@ -36,8 +36,8 @@ namespace TalveNex
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
         private readonly ComboBox profileChoice = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         /// <summary>
-        /// busy is true while Run (or the Graphics dialog) holds the window, and checking stops
-        /// port probes from overlapping. Both are only touched on the UI thread.
+        /// busy is true while Run (or the Graphics or Settings dialog) holds the window, and checking
+        /// stops port probes from overlapping. Both are only touched on the UI thread.
         /// </summary>
         private bool busy, checking;
         /// <summary>
@@ -149,9 +149,12 @@ namespace TalveNex
             // Play works as Install until the client executable exists.
             play.Click += async (sender, e) => { if (File.Exists(Paths.Under(settings.ClientPath, "Wow.exe"))) await Play(); else await UpdateClient(); };
             repair.Click += async (sender, e) => await UpdateClient();
+            // Sets busy around the modal dialog, as the Graphics link does, so that a timer check
+            // cannot start an update whose settings and manifest a Save would replace.
             options.Click += async (sender, e) => {
+                if (busy) return; busy = true;
                 using (var window = new SettingsWindow(settings)) {
-                    if (window.ShowDialog(this) != DialogResult.OK) return;
+                    try { if (window.ShowDialog(this) != DialogResult.OK) return; } finally { busy = false; }
                     // Changed settings may point at other hosts or another feed, so status is
                     // probed again and the feed is re-read without applying updates.
                     settings = window.Value; Disk.Write(settingsPath, settings); lastManifest = null; selfUpdate.Visible=false; RefreshVersion(); await CheckStatus(); if (!string.IsNullOrWhiteSpace(settings.BaseUrl)) await Check(false);

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using TalveNex.Stubs;
 using Xunit;
 
@@ -194,6 +197,67 @@ namespace TalveNex.Tests
             string setup = Paths.Under(client, ".sappers/launcher/TalveNex-Setup-" + release.Sha256 + ".exe", true);
             network.Download(new PatchFile { Path = "launcher installer", Sha256 = release.Sha256, Size = release.Size }, setup, (done, size) => { }, CancellationToken.None);
             Assert.Equal("installer", File.ReadAllText(setup));
+        }
+
+        static object Field(object owner, string name) { return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
+
+        /// <summary>
+        /// Runs MainWindow as a user does: its startup check, then Settings left open while the
+        /// timer's automatic check comes due, then saved with another client folder.
+        /// </summary>
+        [Fact]
+        public void TheSettingsDialogHoldsOffTheAutomaticUpdate()
+        {
+            File.Copy(Wow, Path.Combine(source, "Wow.exe"));
+            Feeds.Write(source, "Data/common.MPQ", "one");
+            feeds.Publish("client", source, 1);
+            feeds.Publish("addons", Sample, 1);
+            Update();
+            string other = Feeds.Temp(), profile = Path.Combine(source, "profile.json");
+            var settings = feeds.Settings(client);
+            settings.AutoUpdate = true;
+            Disk.Write(profile, settings);
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                var window = new MainWindow("--profile=" + profile);
+                window.Shown += async (sender, e) =>
+                {
+                    try { await Drive(window, other); } catch (Exception ex) { failure = ex; }
+                    window.Close();
+                };
+                Application.Run(window);
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(2)));
+            Assert.Null(failure);
+            using (var engine = new Engine(client)) Assert.Equal(1, engine.State().Sequence);
+            Assert.Equal(other, Disk.Read<Settings>(profile).ClientPath);
+            Directory.Delete(other, true);
+        }
+
+        async Task Drive(MainWindow window, string other)
+        {
+            while (!feeds.AccessLog.Contains("/addons/manifest.json") || (bool)Field(window, "busy")) await Task.Delay(100);
+            Feeds.Write(source, "Data/common.MPQ", "two");
+            feeds.Publish("client", source, 2);
+            window.GetType().GetField("lastAutomaticCheck", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, DateTime.MinValue);
+            var inDialog = InDialog(window, other);
+            ((Button)Field(window, "options")).PerformClick();
+            await inDialog;
+            while (!((Label)Field(window, "activity")).Text.StartsWith("Ready.") || (bool)Field(window, "busy")) await Task.Delay(100);
+        }
+
+        async Task InDialog(MainWindow window, string other)
+        {
+            SettingsWindow dialog;
+            while ((dialog = Application.OpenForms.OfType<SettingsWindow>().FirstOrDefault()) == null) await Task.Delay(100);
+            ((TextBox)Field(dialog, "client")).Text = other;
+            typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Field(window, "timer"), new object[] { EventArgs.Empty });
+            await Task.Delay(3000);
+            while (Field(window, "cancellation") != null) await Task.Delay(100);
+            dialog.Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
         }
     }
 }
