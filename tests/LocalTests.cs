@@ -96,7 +96,8 @@ namespace TalveNex.Tests
                 finally { game.Kill(); game.WaitForExit(); }
             }
         }
-            [Fact]
+
+        [Fact]
         public void SwitchKeepsEachProfilesFolderAndUrl()
         {
             var standard = new Settings { ClientPath = "/games/Client", BaseUrl = "http://127.0.0.1:1/standard/" };
