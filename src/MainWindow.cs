@@ -86,7 +86,7 @@ namespace TalveNex
             var crest = new PictureBox { Image = Art("Crest"), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(9,12,16), Location = new Point(62, 70), Size = new Size(430, 430) };
             var tagline = new Label { Text = "BUILD YOUR SQUAD.\r\nCLAIM YOUR LEGEND.", Font = new Font("Georgia", 21, FontStyle.Bold),
                 ForeColor = gold, BackColor=Color.Transparent, Location = new Point(48, 526), Size = new Size(460, 76), TextAlign = ContentAlignment.MiddleCenter };
-            var conquest = new Label { Text = "VANILLA   /   THE BURNING CRUSADE   /   WRATH", ForeColor=Color.FromArgb(170,198,214), BackColor=Color.Transparent,
+            var expansions = new Label { Text = "VANILLA   /   THE BURNING CRUSADE   /   WRATH", ForeColor=Color.FromArgb(170,198,214), BackColor=Color.Transparent,
                 Location=new Point(40,607), Size=new Size(480,26), TextAlign = ContentAlignment.MiddleCenter, Font=new Font("Segoe UI", 9, FontStyle.Bold) };
             var access = new Panel { Location = new Point(552, 32), Size = new Size(536, 666),
                 BackColor = Color.FromArgb(17,24,31), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right };
@@ -109,8 +109,8 @@ namespace TalveNex
             bool installed = File.Exists(Path.Combine(settings.ClientPath, "Wow.exe"));
             Style(play, installed ? "PLAY" : "INSTALL CLIENT", 28, 450, 480, true);
             Style(repair, "Update / Repair", 28, 510, 154, false); repair.Enabled=installed;
-            var graphics = new Button();
-            Style(graphics, "Add-ons", 191, 510, 154, false);
+            var addons = new Button();
+            Style(addons, "Add-ons", 191, 510, 154, false);
             Style(options, "Settings", 354, 510, 154, false);
             Style(import, "Copy existing client", 28, 564, 238, false);
             Style(cancel, "Cancel", 276, 564, 232, false); Style(selfUpdate, "Install launcher update", 28, 617, 245, false);
@@ -124,12 +124,12 @@ namespace TalveNex
             updateLogs.LinkClicked += (sender,e)=>{ try { var directory=Paths.Under(settings.ClientPath,".sappers/logs", true); Directory.CreateDirectory(directory); Process.Start(directory); } catch(Exception ex){ Error(ex); } };
             // The button labelled Add-ons only refuses to open while busy. It does not set busy
             // itself.
-            graphics.Click += (sender,e) => { if(busy) return; using (var window=new AddonsWindow(settings)) window.ShowDialog(this); };
-            access.Controls.AddRange(new Control[] { projectTitle, projectSubtitle, status, version, updatesTitle, notes, activity, progress, play, repair, graphics,
+            addons.Click += (sender,e) => { if(busy) return; using (var window=new AddonsWindow(settings)) window.ShowDialog(this); };
+            access.Controls.AddRange(new Control[] { projectTitle, projectSubtitle, status, version, updatesTitle, notes, activity, progress, play, repair, addons,
                 options, import, cancel, selfUpdate, updateLogs });
             var website = new LinkLabel { Text="WEBSITE  /  CREATE ACCOUNT", LinkColor=gold, ActiveLinkColor=Color.White, VisitedLinkColor=gold, BackColor=Color.Transparent, Location=new Point(168, 674), AutoSize=true, Font=new Font("Segoe UI", 9, FontStyle.Bold) };
             website.LinkClicked += (sender, e) => { try { Process.Start(new ProcessStartInfo("https://ironvale.example/wow/") { UseShellExecute = true }); } catch (Exception ex) { Error(ex); } };
-            Controls.AddRange(new Control[] { crest, tagline, conquest, website, access });
+            Controls.AddRange(new Control[] { crest, tagline, expansions, website, access });
             profileChoice.Items.AddRange(new object[]{"Standard","HD"});
             profileChoice.SetBounds(168,642,240,28); profileChoice.SelectedItem=settings.ClientProfile; profileChoice.BackColor=panel; profileChoice.ForeColor=Color.WhiteSmoke;
             Controls.Add(profileChoice);
