@@ -449,10 +449,10 @@ namespace TalveNex
                         if (source.Equals(dest, StringComparison.OrdinalIgnoreCase) || dest.StartsWith(source + "\\", StringComparison.OrdinalIgnoreCase) || source.StartsWith(dest + "\\", StringComparison.OrdinalIgnoreCase))
                             throw new IOException("Source and destination must be separate folders.");
                         Paths.NoLinks(source); Engine.EnsureStopped();
-                        string source2 = Paths.Under(source, "Wow.exe");
+                        string executable = Paths.Under(source, "Wow.exe");
                         // The source must hold the client executable whose FilePrivatePart is
                         // exactly 12340.
-                        if (!File.Exists(source2) || FileVersionInfo.GetVersionInfo(source2).FilePrivatePart != 12340) throw new IOException("Source must contain Wow.exe build 12340.");
+                        if (!File.Exists(executable) || FileVersionInfo.GetVersionInfo(executable).FilePrivatePart != 12340) throw new IOException("Source must contain Wow.exe build 12340.");
                         using (var engine = new Engine(dest)) {
                             engine.Recover(); var files = Paths.BaseFiles(source).ToList();
                             // Only files missing at the destination count toward the space needed.
@@ -464,28 +464,28 @@ namespace TalveNex
                             string pending=Paths.Under(dest,".sappers/import.pending.json", true); Disk.Write(pending,new { Source=source, Files=files}); int done = 0;
                             foreach (string relative in files) {
                                 cancellation.Token.ThrowIfCancellationRequested(); Engine.EnsureStopped();
-                                string a = Paths.Under(source, relative), b = Paths.Under(dest, relative);
+                                string sourceFile = Paths.Under(source, relative), targetFile = Paths.Under(dest, relative);
                                 // Progress scales to 79 at most. With 3 files it reads 26, 52,
                                 // then 79.
                                 Report("Copying clean client: " + relative, ++done * 79 / files.Count);
                                 // A destination file that already exists is kept only if its hash
                                 // matches the source. This lets an interrupted import resume, and
                                 // any other content stops the import.
-                                if (File.Exists(b)) { if (Disk.Hash(b) != Disk.Hash(a)) throw new IOException("Destination file already differs: " + relative + ". Choose an empty client folder."); continue; }
-                                Directory.CreateDirectory(Path.GetDirectoryName(b));
+                                if (File.Exists(targetFile)) { if (Disk.Hash(targetFile) != Disk.Hash(sourceFile)) throw new IOException("Destination file already differs: " + relative + ". Choose an empty client folder."); continue; }
+                                Directory.CreateDirectory(Path.GetDirectoryName(targetFile));
                                 // Every file is copied into the same temporary file, hash-checked
                                 // against the source and then moved into place, so a final path
                                 // never holds a partial copy.
                                 string temporary = Paths.Under(dest, ".sappers/import.tmp", true);
-                                using (Stream input = File.OpenRead(a), output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None)) {
+                                using (Stream input = File.OpenRead(sourceFile), output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None)) {
                                     byte[] buffer = new byte[1048576]; int count;
                                     // Cancellation is checked per 1 MiB chunk as well as per file,
                                     // so large archives stop promptly.
                                     while ((count = input.Read(buffer,0,buffer.Length)) > 0) { cancellation.Token.ThrowIfCancellationRequested(); output.Write(buffer,0,count); }
                                     ((FileStream)output).Flush(true);
                                 }
-                                if (Disk.Hash(temporary) != Disk.Hash(a)) throw new IOException("Copy verification failed: " + relative);
-                                File.Move(temporary,b);
+                                if (Disk.Hash(temporary) != Disk.Hash(sourceFile)) throw new IOException("Copy verification failed: " + relative);
+                                File.Move(temporary,targetFile);
                             }
                             // Realm configuration and the log entry happen only after every file
                             // is in place.
