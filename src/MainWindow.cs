@@ -372,7 +372,7 @@ namespace TalveNex
                     else activity.Text = settings.ClientProfile + " client is up to date.";
                     // Runs after the client check in both branches, using the token of the Run
                     // that is still active.
-                    Action cleanup = () => SquadAutoUpdate.Apply(settings, cancellation.Token); await Task.Run(cleanup);
+                    await Task.Run(() => SquadAutoUpdate.Apply(settings, cancellation.Token));
                 } else activity.Text = upgrade ? "Installing verified launcher update…" : "Ready. Select Install client or Play for " + settings.ClientProfile + ".";
             });
             // The launcher upgrade runs after Run returns, because SelfUpdate uses Run too and
@@ -386,17 +386,16 @@ namespace TalveNex
         /// </summary>
         async Task Apply(bool quick = false)
         {
-            Action work = () => {
-                using (var engine = new Engine(settings.ClientPath)) {
-                    engine.Progress = Report; engine.Update(lastManifest, lastHash, new Network(settings), true, cancellation.Token, quick);
-                }
-            };
             // A folder with no client executable can only be installed from a feed that lists the
             // executable and at least one .MPQ file under Data/. Otherwise nothing is downloaded.
             if (!File.Exists(Paths.Under(settings.ClientPath, "Wow.exe")) && (!lastManifest.Files.Any(f => f.Path.Equals("Wow.exe", StringComparison.OrdinalIgnoreCase)) || !lastManifest.Files.Any(f => f.Path.StartsWith("Data/",StringComparison.OrdinalIgnoreCase) && f.Path.EndsWith(".MPQ",StringComparison.OrdinalIgnoreCase)))) throw new InvalidDataException("This feed does not contain a full client. Ask the host to publish the complete approved 3.3.5a client for new installs.");
             // Declining is reported as a cancellation, so Error shows no message box.
             if (!ApprovePersonal()) throw new OperationCanceledException();
-            await Task.Run(work);
+            await Task.Run(() => {
+                using (var engine = new Engine(settings.ClientPath)) {
+                    engine.Progress = Report; engine.Update(lastManifest, lastHash, new Network(settings), true, cancellation.Token, quick);
+                }
+            });
         }
 
         /// <summary>
@@ -426,9 +425,9 @@ namespace TalveNex
                     await Apply(true);
                 }
                 activity.Text = "Updating Ironvale addons…";
-                Action cleanup = () => SquadAutoUpdate.Apply(settings, cancellation.Token); await Task.Run(cleanup);
+                await Task.Run(() => SquadAutoUpdate.Apply(settings, cancellation.Token));
                 // The launch runs on a worker thread and only after SquadAutoUpdate has finished.
-                Action start = () => { using (var engine = new Engine(settings.ClientPath)) engine.Launch(settings); }; await Task.Run(start);
+                await Task.Run(() => { using (var engine = new Engine(settings.ClientPath)) engine.Launch(settings); });
                 activity.Text = "World of Warcraft started.";
             });
         }
@@ -506,7 +505,7 @@ namespace TalveNex
             // The manifest is rejected if its sequence is older than the installed one, or equal
             // with a different hash. The installer is then saved under a name built from its
             // SHA-256, with progress capped at 79.
-            string setup = null; Action download = () => { using (var engine = new Engine(settings.ClientPath)) { Engine.EnsureStopped(); engine.Recover(); var state = engine.State(); if (lastManifest.Sequence < state.Sequence || (lastManifest.Sequence == state.Sequence && lastHash != state.ManifestHash)) throw new InvalidDataException("Old or reused manifest sequence rejected."); setup = Paths.Under(settings.ClientPath, ".sappers/launcher/TalveNex-Setup-" + release.Sha256 + ".exe", true); new Network(settings).Download(new PatchFile { Path = "launcher installer", Sha256 = release.Sha256, Size = release.Size }, setup, (d,s) => Report("Downloading launcher update…", (int)(d*79/s)), cancellation.Token); } }; await Task.Run(download);
+            string setup = null; await Task.Run(() => { using (var engine = new Engine(settings.ClientPath)) { Engine.EnsureStopped(); engine.Recover(); var state = engine.State(); if (lastManifest.Sequence < state.Sequence || (lastManifest.Sequence == state.Sequence && lastHash != state.ManifestHash)) throw new InvalidDataException("Old or reused manifest sequence rejected."); setup = Paths.Under(settings.ClientPath, ".sappers/launcher/TalveNex-Setup-" + release.Sha256 + ".exe", true); new Network(settings).Download(new PatchFile { Path = "launcher installer", Sha256 = release.Sha256, Size = release.Size }, setup, (d,s) => Report("Downloading launcher update…", (int)(d*79/s)), cancellation.Token); } });
             if (!automatic && MessageBox.Show(this, "The verified launcher installer is ready. Close this launcher and install version "+release.Version+"?", "Launcher update", MessageBoxButtons.YesNo)!=DialogResult.Yes) return;
             // Settings are saved before the handoff. An automatic update passes silent mode and
             // the settings path as Base64 of UTF-8, and every run passes this process id and the
