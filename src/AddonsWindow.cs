@@ -94,7 +94,7 @@ namespace TalveNex {
                     network = new Network(separateSettings);
                     // Manifest download, catalog fetch and parsing run off the UI thread; the list
                     // and labels are only touched after the await.
-                    AddonEntry[] installed = await Task.Run(() => {
+                    AddonEntry[] catalog = await Task.Run(() => {
                         manifest = network.Manifest(out manifestHash);
                         // Single throws if catalog.json is listed zero times or more than once,
                         // and the catch below reports that.
@@ -112,7 +112,7 @@ namespace TalveNex {
                         AddonSelection.Resolve(addons, addons.Select(a => a.Name));
                         return addons;
                     });
-                    foreach (var addon in AddonRemoval.InstalledCatalog(settings.ClientPath, installed))
+                    foreach (var addon in AddonRemoval.InstalledCatalog(settings.ClientPath, catalog))
                         list.Items.Add(addon);
                     status.Text = "Check add-ons, then choose Install or Remove. Removal includes installed dependents and keeps backups and saved settings.\r\nDeclared compatible with Wrath; individual add-ons still need in-game testing.";
                     install.Enabled = true;
@@ -219,12 +219,12 @@ namespace TalveNex {
                     remove.Enabled = false;
                     list.Enabled = false;
                     // The returned value is reported as the backup location in the status text.
-                    var removed = await Task.Run(() => AddonRemoval.Remove(
+                    var backup = await Task.Run(() => AddonRemoval.Remove(
                         settings.ClientPath, chosen));
                     RefreshInstalled();
                     for (var i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, false);
                     status.Text = "Removed " + chosen.Count +
-                        " add-ons. Saved settings kept. Backup: " + removed;
+                        " add-ons. Saved settings kept. Backup: " + backup;
                 } catch (Exception error) {
                     status.Text = "Removal failed: " + error.Message;
                 } finally {
