@@ -68,7 +68,7 @@ if(string.IsNullOrWhiteSpace(settings.AddonsBaseUrl))throw new IOException("Mana
 Engine.EnsureStopped();
 // The copy gets AddonsBaseUrl as its BaseUrl, so the manifest and objects come from the add-on
 // feed while the caller's settings keep the client feed.
-var managed=Disk.Json.Deserialize<Settings>(Disk.Json.Serialize(settings));managed.BaseUrl=settings.AddonsBaseUrl;var network=new Network(managed);string serialized;var manifest=network.Manifest(out serialized);
+var managed=Disk.Json.Deserialize<Settings>(Disk.Json.Serialize(settings));managed.BaseUrl=settings.AddonsBaseUrl;var network=new Network(managed);string manifestHash;var manifest=network.Manifest(out manifestHash);
 // Single throws unless exactly one catalog.json entry exists; the object is fetched by its SHA-256
 // name with 2097152 (2 MiB) as the second argument.
 var catalogFile=System.Linq.Enumerable.Single(manifest.Files,f=>f.Path=="catalog.json");var data=network.Get("objects/"+catalogFile.Sha256,2097152);
@@ -87,7 +87,7 @@ var subset=new PatchManifest{Version=manifest.Version,Sequence=manifest.Sequence
 foreach(var name in names)if(!System.Linq.Enumerable.Any(subset.Files,f=>f.Path.Equals(name+"/"+name+".toc",StringComparison.OrdinalIgnoreCase)))throw new InvalidDataException("Missing managed add-on dependency TOC");
 if(System.Linq.Enumerable.Any(subset.Files,f=>f.Personal))throw new InvalidDataException("Automatic add-on update cannot replace personal files");
 // The update targets the AddOns folder only, so subset paths are relative to it.
-using(var outer=new Engine(settings.ClientPath))using(var addons=new Engine(Paths.Under(settings.ClientPath,"Interface/AddOns",false)))addons.Update(subset,serialized,network,false,token,true);
+using(var outer=new Engine(settings.ClientPath))using(var addons=new Engine(Paths.Under(settings.ClientPath,"Interface/AddOns",false)))addons.Update(subset,manifestHash,network,false,token,true);
 }}
 public static class AddonRemoval{
 static void ValidateName(string name){Paths.Validate(name,false);if(name.Contains("/")||name.StartsWith("."))throw new InvalidDataException("Invalid addon name");}
@@ -139,13 +139,13 @@ foreach(var name in names){ValidateName(name);var source=Paths.Under(client,"Int
 if(planned.Count==0)return "";
 // A UTC timestamp plus a GUID keeps each recovery folder unique. removal.json records the planned
 // names before any move.
-var zones=Paths.Under(client,".sappers/removed-addons/"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N"),true);Directory.CreateDirectory(zones);Disk.Write(Path.Combine(zones,"removal.json"),System.Linq.Enumerable.ToArray(planned.Keys));
+var recovery=Paths.Under(client,".sappers/removed-addons/"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N"),true);Directory.CreateDirectory(recovery);Disk.Write(Path.Combine(recovery,"removal.json"),System.Linq.Enumerable.ToArray(planned.Keys));
 var moved=new System.Collections.Generic.List<string>();
 // Each success is recorded, and on failure the moves are undone newest first back to their sources
 // before the exception is rethrown. The recovery folder path is returned.
-try{foreach(var item in planned){Engine.EnsureStopped();Directory.Move(item.Value,Path.Combine(zones,item.Key));moved.Add(item.Key);}}
-catch{foreach(var name in moved.AsEnumerable().Reverse())Directory.Move(Path.Combine(zones,name),planned[name]);throw;}
-return zones;
+try{foreach(var item in planned){Engine.EnsureStopped();Directory.Move(item.Value,Path.Combine(recovery,item.Key));moved.Add(item.Key);}}
+catch{foreach(var name in moved.AsEnumerable().Reverse())Directory.Move(Path.Combine(recovery,name),planned[name]);throw;}
+return recovery;
 }
 }
 /// <summary>
